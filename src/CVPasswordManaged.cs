@@ -92,6 +92,26 @@ namespace CVManaged
             return encryptStrong(r_szPasswordManaged, ref encryptedPasswordManaged, nullptr);
         }
 
+        /// <summary>
+        /// Encrypts at version 2 under the key text, or the object's own key where it is null.
+        /// </summary>
+        public int encryptStrong(String r_szPasswordManaged, ref String encryptedPasswordManaged, String r_szEncryptKeyManaged)
+        {
+            int iResult;
+            sbyte* szPassword = (sbyte*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(r_szPasswordManaged).ToPointer();
+            sbyte* szEncryptKey = (sbyte*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(r_szEncryptKeyManaged).ToPointer();
+            try {
+                iResult = m_pCVPassword->encryptStrong(szPassword, szEncryptKey);
+                if (iResult == 0)
+                    encryptedPasswordManaged = new String(m_pCVPassword->getEncPwd());
+            } catch (Exception e) {
+                throw new ApplicationException(e.Message);
+            }
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szPassword));
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szEncryptKey));
+            return iResult;
+        }
+
         public int putEncPwd(String r_szEncryptedPasswordManaged)
         {
             int iResult;
