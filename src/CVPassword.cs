@@ -137,7 +137,6 @@ namespace CVManaged
         /// <summary>
         /// Holds the text with its version and key, unless it has no password or overflows the buffer.
         /// </summary>
-
         private int hold(String szEncPwd, uint ulVersion, uint ulEncryptKey)
         {
             if (szEncPwd.EndsWith(':') || szEncPwd.Length >= ENC_PWD_BUFFER)
