@@ -93,7 +93,7 @@ namespace CVManaged
         }
 
         /// <summary>
-        /// Encrypts at version 2 under the key text, or the object's own key where it is null.
+        /// Encrypts at version 2 under the key text, or the object's own key when null.
         /// </summary>
         public int encryptStrong(String r_szPasswordManaged, ref String encryptedPasswordManaged, String r_szEncryptKeyManaged)
         {
