@@ -71,15 +71,14 @@ namespace CVManaged
             var ip = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(r_szPasswordManaged);
             szPassword = (sbyte*)ip.ToPointer();
             // Native exceptions are rethrown as ApplicationException carrying only the message.
-            // When that happens the ANSI buffer is not freed, because the free comes after the
-            // try.
             try {
                 iResult = m_pCVPassword->encrypt(szPassword);
             } catch (Exception e) {
                 throw new ApplicationException(e.Message);
+            } finally {
+                var intPtr = new IntPtr((void*)szPassword);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             }
-            var intPtr = new IntPtr((void*)szPassword);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             return iResult;
         }
 
@@ -106,9 +105,10 @@ namespace CVManaged
                     encryptedPasswordManaged = new String(m_pCVPassword->getEncPwd());
             } catch (Exception e) {
                 throw new ApplicationException(e.Message);
+            } finally {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szPassword));
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szEncryptKey));
             }
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szPassword));
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szEncryptKey));
             return iResult;
         }
 
@@ -122,9 +122,10 @@ namespace CVManaged
                 iResult = m_pCVPassword->putEncPwd(szEncryptedPassword);
             } catch (Exception e) {
                 throw new ApplicationException(e.Message);
+            } finally {
+                var intPtr = new IntPtr((void*)szEncryptedPassword);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             }
-            var intPtr = new IntPtr((void*)szEncryptedPassword);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             return iResult;
         }
 
@@ -138,9 +139,10 @@ namespace CVManaged
                 iResult = m_pCVPassword->comparePwd(szPassword);
             } catch (Exception e) {
                 throw new ApplicationException(e.Message);
+            } finally {
+                var intPtr = new IntPtr((void*)szPassword);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             }
-            var intPtr = new IntPtr((void*)szPassword);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             return iResult;
         }
 
@@ -154,9 +156,10 @@ namespace CVManaged
                 iResult = m_pCVPassword->compareEncPwd(szEncryptedPassword);
             } catch (Exception e) {
                 throw new ApplicationException(e.Message);
+            } finally {
+                var intPtr = new IntPtr((void*)szEncryptedPassword);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             }
-            var intPtr = new IntPtr((void*)szEncryptedPassword);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
             return iResult;
         }
 
