@@ -87,8 +87,7 @@ namespace CVManaged
         /// </summary>
         public int encryptStrong(String r_szPasswordManaged, ref String encryptedPasswordManaged)
         {
-            string nullptr = null;
-            return encryptStrong(r_szPasswordManaged, ref encryptedPasswordManaged, nullptr);
+            return encryptStrong(r_szPasswordManaged, ref encryptedPasswordManaged, null);
         }
 
         /// <summary>
