@@ -76,8 +76,7 @@ namespace CVManaged
             } catch (Exception e) {
                 throw new ApplicationException(e.Message);
             } finally {
-                var intPtr = new IntPtr((void*)szPassword);
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szPassword));
             }
             return iResult;
         }
@@ -122,8 +121,7 @@ namespace CVManaged
             } catch (Exception e) {
                 throw new ApplicationException(e.Message);
             } finally {
-                var intPtr = new IntPtr((void*)szEncryptedPassword);
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szEncryptedPassword));
             }
             return iResult;
         }
@@ -139,8 +137,7 @@ namespace CVManaged
             } catch (Exception e) {
                 throw new ApplicationException(e.Message);
             } finally {
-                var intPtr = new IntPtr((void*)szPassword);
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szPassword));
             }
             return iResult;
         }
@@ -156,8 +153,7 @@ namespace CVManaged
             } catch (Exception e) {
                 throw new ApplicationException(e.Message);
             } finally {
-                var intPtr = new IntPtr((void*)szEncryptedPassword);
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr((void*)szEncryptedPassword));
             }
             return iResult;
         }
